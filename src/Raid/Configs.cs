@@ -1,6 +1,5 @@
 using System.Linq;
 using BepInEx.Configuration;
-using Heightmap = Heightmap;
 using Zen.Lib.Config;
 
 namespace NorvaFen.Raid;

@@ -189,14 +189,15 @@ static class Rules
 
     [HarmonyPrefix]
     [HarmonyPatch(typeof(RandEventSystem), nameof(RandEventSystem.StartRandomEvent))]
-    static void RandEventSystem_StartRandomEvent(ref bool __runOriginal) {
+    static bool RandEventSystem_StartRandomEvent() {
         // Checks raids against player limit.
         int nr = ZNet.instance.GetNrOfPlayers();
         var limit = Configs.MinPlayerCount.Value;
-        // Setting __runOriginal to false skips StartRandomEvent entirely when fewer than
-        // MinPlayerCount players are online.
-        __runOriginal = nr >= limit;
-        if (!__runOriginal) Logging<Plugin>.Message($"Not enough players online for raid. Min player count: {limit}, currently online: {nr}");
+        // Returning false skips StartRandomEvent entirely when fewer than MinPlayerCount players
+        // are online (Harmony 2.4.3 emits invalid IL for a ref __runOriginal in a prefix).
+        var runOriginal = nr >= limit;
+        if (!runOriginal) Logging<Plugin>.Message($"Not enough players online for raid. Min player count: {limit}, currently online: {nr}");
+        return runOriginal;
     }
 
     [HarmonyPostfix]
