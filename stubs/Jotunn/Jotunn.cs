@@ -16,16 +16,11 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
-        VersionCheckOnly,
         EveryoneMustHaveMod,
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
         Patch,
     }
 

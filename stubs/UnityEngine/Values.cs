@@ -57,7 +57,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        LeftShift = 304,
         LeftAlt = 308,
     }
 

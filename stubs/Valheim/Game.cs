@@ -356,8 +356,6 @@ public class EffectArea : MonoBehaviour
     public enum Type
     {
         None = 0,
-        Heat = 1,
-        Fire = 2,
         PlayerBase = 4,
     }
 
