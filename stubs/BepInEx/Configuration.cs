@@ -72,6 +72,7 @@ namespace BepInEx.Configuration
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
             {
                 System.Console.WriteLine($"[Warning:   BepInEx] Config value of setting \"{Definition.Section}.{Definition.Key}\" could not be parsed and will be ignored. Value: {value}");
+                ConfigFile.Save();
             }
         }
     }
@@ -79,6 +80,8 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T> : ConfigEntryBase
     {
         T _value;
+
+        internal ConfigEntry(T defaultValue) => _value = defaultValue;
 
         public T Value
         {
@@ -116,10 +119,10 @@ namespace BepInEx.Configuration
         /// <summary>The value edited in the file, where there is one, is the entry's value.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var entry = new ConfigEntry<T> { ConfigFile = this, Definition = new ConfigDefinition(section, key), Description = configDescription };
+            var entry = new ConfigEntry<T>(defaultValue) { ConfigFile = this, Definition = new ConfigDefinition(section, key), Description = configDescription };
             _entries.Add(entry);
-            entry.Value = defaultValue;
             if (_fileValues.TryGetValue((section, key), out var text)) entry.SetSerializedValue(text);
+            else Save();
             return entry;
         }
 

@@ -110,8 +110,9 @@ namespace UnityEngine
 
         public void SetActive(bool value)
         {
+            var activated = value && !activeSelf;
             activeSelf = value;
-            if (value) Wake();
+            if (activated) Wake();
         }
 
         /// <summary>Awake for each MonoBehaviour of this hierarchy that has just become active in the scene.</summary>

@@ -15,10 +15,11 @@ namespace Zen
     /// <summary>Log lines of plug-in T on standard output; Info and Debug only while IsEnabled.</summary>
     public static class Logging<T>
     {
+        static readonly string Source = typeof(T).GetCustomAttribute<BepInPlugin>()?.Name ?? typeof(T).Name;
+
         public static bool IsEnabled { get; set; }
 
-        static void Write(string level, object message) =>
-            System.Console.WriteLine($"[{level,-7}:{typeof(T).GetCustomAttribute<BepInPlugin>()?.Name ?? typeof(T).Name}] {message}");
+        static void Write(string level, object message) => System.Console.WriteLine($"[{level,-7}:{Source}] {message}");
 
         public static void Message(object message) => Write("Message", message);
         public static void Warning(object message) => Write("Warning", message);
