@@ -15,8 +15,9 @@ public class RaidTests : WorldTest
         Set(Configs.PlayerKeysActivateAll, new StringList { "army_theelder:key_a|key_b" });
         Set(Configs.PlayerKnownItemsActivate, new StringList { "army_charred:AsksvinEgg|NoSuchItem" });
         Set(Configs.IgnoreConditionKnownItems, false);
-        Set(Configs.AllowedBiomes, new StringList { "army_theelder:Plains|Swamp", "wolves:ALL", "army_charred:NONE" });
+        Set(Configs.AllowedBiomes, new StringList { "army_eikthyr:Swamp|Blackforrest", "army_theelder:Plains|Swamp", "wolves:ALL", "army_charred:NONE" });
         Restart();
+        Assert.Equal(Biome.Meadows | Biome.BlackForest, Raid("army_eikthyr").m_biome);
         var elder = Raid("army_theelder");
         Assert.Empty(elder.m_requiredGlobalKeys);
         Assert.Equal(new[] { "key_a", "key_b" }, elder.m_altRequiredPlayerKeysAll);

@@ -34,6 +34,9 @@ public class SpawnProtectTests : WorldTest
     {
         Set(Configs.LightRangePercent, 1.5f);
         var torch = Place("piece_walltorch", 100f).GetComponent<Fireplace>();
+        // A high-quality flame switched off, as at low graphics quality, leaves the standard one.
+        torch.m_enabledObjectHigh = new GameObject("_enabled_high");
+        torch.m_enabledObjectHigh.SetActive(false);
         var pit = Place("fire_pit", 200f).GetComponent<Fireplace>();
         Frames(3);
         Assert.False(Protected(100f));

@@ -102,10 +102,14 @@ static class Rules
             if (kvp.Value.ToUpper() == "ALL") raid.m_biome = Heightmap.Biome.All;
             else if (kvp.Value.ToUpper() == "NONE") raid.m_biome = Heightmap.Biome.None;
             else {
-                // Entries separated by | are combined into one flag mask; Enum.Parse throws on an
-                // unknown biome name.
-                raid.m_biome = kvp.Value.Split('|').Select(biome => (Heightmap.Biome) Enum.Parse(typeof(Heightmap.Biome), biome.Trim()))
-                    .Aggregate((a, b) => a | b);
+                // Entries separated by | are combined into one flag mask; an unknown biome name
+                // leaves the raid's biomes as they are.
+                try {
+                    raid.m_biome = kvp.Value.Split('|').Select(biome => (Heightmap.Biome) Enum.Parse(typeof(Heightmap.Biome), biome.Trim()))
+                        .Aggregate((a, b) => a | b);
+                } catch (ArgumentException e) {
+                    Logging<Plugin>.Warning($"{raid.m_name} allowed biomes not set: {e.Message}");
+                }
             }
         }
     }

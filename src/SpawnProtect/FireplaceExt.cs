@@ -28,8 +28,8 @@ namespace NorvaFen.SpawnProtect
         private static bool TryGetFlameNode(Fireplace fire, out GameObject obj)
         {
             //all these should be identical, but have to use the active one
-            if (fire.m_enabledObjectHigh) return obj = fire.m_enabledObjectHigh;
-            // Falls back to the standard flame object when there is no high-quality one.
+            if (fire.m_enabledObjectHigh && fire.m_enabledObjectHigh.activeInHierarchy) return obj = fire.m_enabledObjectHigh;
+            // Falls back to the standard flame object when the high-quality one is missing or inactive.
             if (fire.m_enabledObject) return obj = fire.m_enabledObject;
             return (obj = null);
         }

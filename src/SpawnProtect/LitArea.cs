@@ -109,9 +109,9 @@ namespace NorvaFen.SpawnProtect
             //setup floor perimeter rings
             _litArea.GetComponent<CircleProjector>().m_radius = lightRange;
             var parentScale = _litArea.transform.lossyScale;
-            // Pulse scale is divided by the parent scale so its world size comes out close to
-            // lightRange under scaled parents.
-            _litPulse.transform.localScale = Vector3.one * (lightRange / parentScale.magnitude);
+            // Pulse scale is divided by the parent scale on each axis so its world size comes out
+            // as lightRange under scaled parents.
+            _litPulse.transform.localScale = new Vector3(lightRange / parentScale.x, lightRange / parentScale.y, lightRange / parentScale.z);
 
             // Ghosts need only the ring; their collider must not grow into a real protected area.
             if (_fireplace.IsPlacementGhost())

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using HarmonyLib;
 using UnityEngine;
 using BepInEx.Configuration;
@@ -257,7 +258,7 @@ static class Patches
             return;
         }
 
-        if (float.TryParse(maxFuel, out var max))
+        if (float.TryParse(maxFuel, NumberStyles.Float, CultureInfo.InvariantCulture, out var max))
         {
             fireplace.m_maxFuel = max;
         }
