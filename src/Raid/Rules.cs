@@ -45,7 +45,7 @@ static class Rules
     }
 
     public static void SetupConsole() {
-        ZenMod<Plugin>.Terminal.CreateCommand("raidrules", "Print the current raid conditions for all or a single raid.", true, CmdRaidRules);
+        ZenMod<Plugin>.Terminal.CreateCommand(Configs.ConsoleCmd, "Print the current raid conditions for all or a single raid.", true, CmdRaidRules);
     }
 
     /// <summary>

@@ -76,7 +76,7 @@ namespace NorvaFen.SpawnProtect
         //sends the RPC to everybody instead of owner, so RPC_SetTamed is callable locally even if not the owner
         [HarmonyTranspiler]
         [HarmonyPatch(typeof(Character), "SetTamed")]
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         static IEnumerable<CodeInstruction> Character_SetTamed(IEnumerable<CodeInstruction> codes)
         {
             // With FireMustBeLit on, the RPC goes to every peer so each client's TamesInZone

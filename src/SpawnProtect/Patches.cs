@@ -43,7 +43,7 @@ static class Patches
                     .FirstOrDefault(effect => effect.m_type.HasFlag(EffectArea.Type.PlayerBase));
                 if (effectArea)
                 {
-                    SetRadius(effectArea.GetComponent<Collider>(), 5f);
+                    SetRadius(effectArea.GetComponent<Collider>(), Configs.SmelterProtectionRadius);
                 }
             }
         }
