@@ -125,15 +125,15 @@ static class Rules
                 switch (list) {
                     // Pattern matching picks the parse path from the list's element type; a list
                     // of any other type is cleared but not filled.
-                    case List<string> a:
-                        a.AddRange(kvp.Value.Split('|'));
+                    case List<string> keys:
+                        keys.AddRange(kvp.Value.Split('|'));
                         break;
-                    case List<ItemDrop> b:
+                    case List<ItemDrop> knownItems:
                         // Prefab names that ObjectDB cannot resolve, or that lack an ItemDrop, are
                         // dropped without any message.
                         var items = kvp.Value.Split('|').Select(prefabName =>
                             ObjectDB.instance.GetItemPrefab(prefabName)?.GetComponent<ItemDrop>());
-                        b.AddRange(items.Where(item => item != null));
+                        knownItems.AddRange(items.Where(item => item != null));
                         break;
                 }
             }

@@ -64,9 +64,9 @@ namespace NorvaFen.SpawnProtect
 
             // Ghost-only prefabs never initialise LightLod, so the range comes straight from the
             // Light component.
-            if (lightLod.TryGetComponent(out Light globalLight))
+            if (lightLod.TryGetComponent(out Light light))
             {
-                range = globalLight.range;
+                range = light.range;
                 return true;
             }
 

@@ -232,10 +232,10 @@ namespace NorvaFen.SpawnProtect
             if (isVisible)
             {
                 bool invertVisible = Configs.PerimeterRangeHideKeyInvert.Value;
-                bool altKeyHeld = ZInput.GetKey(Configs.PerimeterRangeHideKey.Value);
+                bool hideKeyHeld = ZInput.GetKey(Configs.PerimeterRangeHideKey.Value);
                 // Rings show when the key state matches the invert flag: not held by default, held
                 // when inverted.
-                isVisible = invertVisible == altKeyHeld;
+                isVisible = invertVisible == hideKeyHeld;
             }
 
             if (_litArea.activeSelf == isVisible)
